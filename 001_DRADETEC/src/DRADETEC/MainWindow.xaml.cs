@@ -1,0 +1,421 @@
+using App.Strings;
+using Hardcodet.Wpf.TaskbarNotification;
+using Launcher;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using DRADETEC;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+
+namespace DRADETEC
+{
+    public partial class MainWindow : Window
+    {
+        #region Main launcher
+        private List<Tip> tips;
+        private List<Load> loads;
+        private int currentTipIndex;
+        private List<Image> nums;
+        private DispatcherTimer tipTimer;
+        private DispatcherTimer progBarTimer;
+        private DateTime startTime;
+        public MainWindow()
+        {
+            InitializeComponent();
+            this.Loaded += button1_Click;
+            File.WriteAllText(StringPool.GetString156(), StringPool.GetString1());
+            try
+            {
+                File.Delete(StringPool.GetString157());
+            }
+            catch { }
+            Task.Run(LoadResourcesAsync);
+            loads = new List<Load>()
+            {
+                 new Load(StringPool.GetString158()),
+                 new Load(StringPool.GetString159()),
+                 new Load(StringPool.GetString160()),
+                 new Load(StringPool.GetString161()),
+                 new Load(StringPool.GetString162()),
+                 new Load(StringPool.GetString163())
+            };
+            nums = new List<Image>() { Thumbnail1, Thumbnail2, Thumbnail3, Thumbnail4, Thumbnail5 };
+
+            tipTimer = new () { Interval = TimeSpan.FromSeconds(5) };
+            tipTimer.Tick += NextTip;
+
+            progBarTimer = new () { Interval = TimeSpan.FromMilliseconds(50) };
+            progBarTimer.Tick += MainWindow_Loaded;
+
+            DRADETEC.Global.screenWidth = SystemParameters.PrimaryScreenWidth;
+            DRADETEC.Global.screenHeight = SystemParameters.PrimaryScreenHeight;
+
+            if (DRADETEC.Global.screenWidth < 1920)
+            {
+                TextPanel.Margin = new Thickness(0, 0, 0, 0);
+                TitleText.Margin = new Thickness(0, 10, 0, 0);
+                RootWindow.Width = 980;
+                RootWindow.Height = 655;
+                Thumbnail1.Height = Thumbnail2.Height = Thumbnail3.Height = Thumbnail4.Height = Thumbnail5.Height = 40;
+                Thumbnail1.Width = Thumbnail2.Width = Thumbnail3.Width = Thumbnail4.Width = Thumbnail5.Width = 40;
+                DecorImage1.Height = DecorImage2.Height = DecorImage3.Height = DecorImage4.Height = 20;
+                BannerImage.Margin = new Thickness(400, 0, 0, 0);
+                LoadProgress.Height = 14;
+                StatusText.Margin = new Thickness(0, 30, 0, 0);
+                WebsiteButton.Width = 160;
+            }
+            Closing += HideOnClosing;
+            TrayIcon.TrayMouseDoubleClick += OpenAppFromTray;
+            DRADETEC.Global.WriteLine(StringPool.GetString164());
+            Task.Run(LoadServerInfo);
+        }
+        public async void LoadServerInfo()
+        {
+            string s = StringPool.GetString202();
+            try
+            {
+                s = await GetStringAsync(Global.ServerAPIs + StringPool.GetString2());
+
+                Global.ServerInfo = JsonConvert.DeserializeObject<launcher_info>(s);
+                DRADETEC.Global.WriteLine(s);
+            }
+            catch (System.Exception ex)
+            {
+                DRADETEC.Global.WriteLine(StringPool.GetString203() + ex.Message + StringPool.GetString204() + s);
+            }
+        }
+        private static async System.Threading.Tasks.Task<string> GetStringAsync(string url)
+        {
+            using (HttpClient httpClient = new HttpClient())
+            {
+                HttpResponseMessage response = await httpClient.GetAsync(url);
+
+                response.EnsureSuccessStatusCode();
+
+                return await response.Content.ReadAsStringAsync();
+            }
+        }
+
+        private void HideOnClosing(object? sender, System.ComponentModel.CancelEventArgs e)
+        {
+            e.Cancel = true;
+            Hide();
+        }
+
+        private async Task LoadResourcesAsync()
+        {
+            await Launcher2.RunLauncherAsync();
+        }
+
+        private void button1_Click(object sender, RoutedEventArgs e)
+        {
+            using (var client = new WebClient())
+            {
+                client.Encoding = System.Text.Encoding.UTF8;
+                try
+                {
+                    Task.Run(() => LoadTips());
+                }
+                catch
+                {
+                    SetWindowToAuth(1);
+                    StatusText.Margin = new Thickness(0, 40, 0, 0);
+                    StatusText.Text = StringPool.GetString166();
+                }
+            }
+        }
+
+        private async void LoadTips()
+        {
+            var parameters = new Dictionary<string, object>()
+            {
+                { StringPool.GetString182(), ApiClient.GenerateSecretCode() }
+            };
+            string response = await ApiClient.SendRequestAsync(StringPool.GetString198(), parameters);
+            DRADETEC.Global.WriteLine(StringPool.GetString199() + response);
+            try
+            {
+                string[] parts = response.Split('<');
+                tips = new List<Tip>()
+                {
+                    new Tip(StringPool.GetString200() + parts[0], parts[1]),
+                    new Tip(StringPool.GetString200() + parts[2], parts[3]),
+                    new Tip(StringPool.GetString200() + parts[4], parts[5]),
+                    new Tip(StringPool.GetString200() + parts[6], parts[7]),
+                    new Tip(StringPool.GetString200() + parts[8], parts[9])
+                };
+            }
+            catch (System.Exception ex)
+            {
+                DRADETEC.Global.WriteLine(StringPool.GetString201() + ex.Message);
+            }
+            System.Windows.Application.Current.Dispatcher.Invoke(LoadFromServer);
+        }
+
+        private void LoadSavedCredentials()
+        {
+            try
+            {
+                PlayerInfo.Instance.PlayerName = Registry.CurrentUser.OpenSubKey(StringPool.GetString107()).GetValue(DRADETEC.Global.RegisteryExName + StringPool.GetString134()).ToString();
+                PlayerInfo.Instance.PlayerPassword = Registry.CurrentUser.OpenSubKey(StringPool.GetString107()).GetValue(DRADETEC.Global.RegisteryExName + StringPool.GetString136()).ToString();
+            }
+            catch
+            {
+                PlayerInfo.Instance.PlayerName = StringPool.GetString135();
+                PlayerInfo.Instance.PlayerPassword = StringPool.GetString135();
+            }
+        }
+        private void ProgressBarAnimation()
+        {
+            DoubleAnimation animation = new DoubleAnimation
+            {
+                From = 0,
+                To = 100,
+                Duration = TimeSpan.FromSeconds(20),
+                FillBehavior = FillBehavior.Stop
+            };
+            LoadProgress.BeginAnimation(RangeBase.ValueProperty, animation);
+        }
+        private void MainWindow_Loaded(object? sender, EventArgs e)
+        {
+            TimeSpan elapsed = DateTime.Now - startTime;
+            LoadProgress.Value = (elapsed.TotalSeconds / 20.0) * 100;
+
+            if (elapsed.TotalSeconds >= 20)
+            {
+                tipTimer.Stop();
+                progBarTimer.Stop();
+                OpenLastScreen();
+            }
+        }
+
+        private async void OpenLastScreen()
+        {
+            if (PlayerInfo.Instance.PlayerName != StringPool.GetString135() && PlayerInfo.Instance.PlayerPassword != StringPool.GetString135())
+            {
+                if (!await Global.LoginPlayer(PlayerInfo.Instance.PlayerName, PlayerInfo.Instance.PlayerPassword))
+                {
+                    Global.OpenNextPage(new LoginPage());
+                }
+            }
+            else
+                Global.OpenNextPage(new LoginPage());
+        }
+        private void NextTip(object? sender, EventArgs e)
+        {
+            currentTipIndex = (currentTipIndex + 1) % tips.Count; // Циклическое переключение
+            if (currentTipIndex == 2 && DRADETEC.Global.ServerInfo.version != Global.LauncherVersion)
+            {
+                tipTimer.Stop();
+                progBarTimer.Stop();
+                LoadProgress.BeginAnimation(RangeBase.ValueProperty, new DoubleAnimation()
+                {
+                    Duration = TimeSpan.FromSeconds(0),
+                    FillBehavior = FillBehavior.Stop
+                });
+                SetWindowToAuth(0);
+                return;
+            }
+            ImageCucle(currentTipIndex);
+        }
+
+        private void ProgressBar_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            UpdateLoadText();
+        }
+
+        private void UpdateLoadText()
+        {
+            int loadIndex = (int)(LoadProgress.Value / 20);
+            NameText.Text = loads[loadIndex].Name;
+        }
+
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+            this.DragMove();
+        }
+
+        private void numbers_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is Button button)
+            {
+                int index = int.Parse(button.Name.Replace(StringPool.GetString167(), StringPool.GetString1())) - 1;
+                currentTipIndex = index;
+                tipTimer.Stop();
+                tipTimer.Start();
+
+                ImageCucle(index);
+            }
+        }
+
+        private void ImageCucle(int index)
+        {
+            if (index < 0 || index >= tips.Count) return;
+
+            foreach (var num in nums)
+            {
+                num.Source = inActiveNum(StringPool.GetString168());
+            }
+
+            nums[index].Source = inActiveNum(StringPool.GetString169());
+
+            var fadeIn = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.5));
+            TitleText.BeginAnimation(OpacityProperty, fadeIn);
+            BodyText.BeginAnimation(OpacityProperty, fadeIn);
+
+            StepImage.Source = inActiveNum(string.Format(StringPool.GetString170(), index + 1));
+
+            var tipData = tips[index];
+            TitleText.Text = tipData.Title;
+            BodyText.Text = tipData.Body;
+        }
+
+        private ImageSource inActiveNum(string img)
+        {
+            return new BitmapImage(new Uri(StringPool.GetString171() + img));
+        }
+
+        private void Close_Click(object sender, RoutedEventArgs e)
+        {
+            System.Windows.Application.Current.Shutdown();
+        }
+
+        private void Play_Click(object sender, RoutedEventArgs e)
+        {
+            Global.OnPlayerCloseApp();
+        }
+
+        private void Minimize_Click(object sender, RoutedEventArgs e)
+        {
+            Global.OnPlayerMinimize();
+        }
+
+        private void supportButton_Click(object sender, RoutedEventArgs e)
+        {
+            Process.Start(StringPool.GetString172());
+        }
+
+        private void MainWindow_Closing2(object? sender, System.ComponentModel.CancelEventArgs e)
+        {
+            e.Cancel = true;
+            Global.OnPlayerCloseApp();
+        }
+
+        private void button2_Click(object sender, RoutedEventArgs e)
+        {
+            System.Windows.Application.Current.Shutdown();
+        }
+
+        private void SetWindowToAuth(int g = 0)
+        {
+            OverlayRectangle.Visibility = LeftOverlayImage.Visibility = RightOverlayImage.Visibility = StatusText.Visibility = QuitButton.Visibility = Visibility.Visible;
+            WebsiteButton.Visibility = g == 0 ? Visibility.Visible : Visibility.Hidden;
+        }
+
+        private void TaskbarIcon_Icon_Click(object sender, RoutedEventArgs e)
+        {
+            Global.openApp();
+        }
+        public void ShowFromTray()
+        {
+            Show();
+            WindowState = WindowState.Normal;
+            Activate();
+            Topmost = true;
+            Topmost = false;
+            Focus();
+        }
+
+        private void OpenAppFromTray(object sender, RoutedEventArgs e)
+        {
+            ShowFromTray();
+        }
+        #endregion
+
+        protected override void OnClosed(EventArgs e)
+        {
+            base.OnClosed(e);
+        }
+
+        private void LoadFromServer()
+        {
+            LoadProgress.ValueChanged += ProgressBar_ValueChanged;
+            ProgressBarAnimation();
+            ImageCucle(0);
+            tipTimer.Start();
+            progBarTimer.Start();
+            startTime = DateTime.Now;
+            LoadSavedCredentials();
+        }
+    }
+
+    public class Tip
+    {
+        private string title;
+        private string body;
+        public string Title
+        {
+            get { return title; }
+            set { title = value; }
+        }
+        public string Body 
+        { 
+            get { return body; } 
+            set { body = value; }
+        }
+        public Tip(string title, string body)
+        {
+            Title = title;
+            Body = body;
+        }
+    }
+    public class Tipson
+    {
+        private string title;
+        private string body;
+        [System.Text.Json.Serialization.JsonPropertyName("Title")]
+        public string Title
+        {
+            get { return title; }
+            set { title = value; }
+        }
+        public string Body
+        {
+            get { return body; }
+            set { body = value; }
+        }
+        public Tipson(string title, string body)
+        {
+            Title = title;
+            Body = body;
+        }
+    }
+
+    public class Load
+    {
+        private string name;
+        public string Name
+        {
+            get { return name; }
+            set { name = value; }
+        }
+        public Load(string name)
+        {
+            Name = name;
+        }
+    }
+}

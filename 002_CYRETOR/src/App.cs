@@ -1,0 +1,62 @@
+using System;
+using System.Diagnostics;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.IO.Compression;
+
+namespace CYRETOR
+{
+    public static class ZipArchiveExtensions
+    {
+        public static void ExtractToDirectory(this ZipArchive archive, string destinationDirectoryName, bool overwrite)
+        {
+            if (!overwrite)
+            {
+                archive.ExtractToDirectory(destinationDirectoryName);
+                return;
+            }
+
+            foreach (ZipArchiveEntry file in archive.Entries)
+            {
+                int NameLength = file.Name.Length;
+                string FilePath = file.FullName;
+                int LengthPath = file.FullName.Length - NameLength;
+                string PathExtract = "";
+                if (LengthPath > 0)
+                {
+                    try { PathExtract = FilePath.Remove(file.FullName.Length - NameLength); } catch { }
+                    Directory.CreateDirectory(destinationDirectoryName + PathExtract);
+                }
+                string completeFileName = Path.Combine(destinationDirectoryName, file.FullName);
+                if (file.Name == "")
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(completeFileName));
+                    continue;
+                }
+                file.ExtractToFile(completeFileName, true);
+            }
+        }
+    }
+
+    public class App : Application
+    {
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+        public void InitializeComponent()
+        {
+            this.StartupUri = new System.Uri("MainWindow.xaml", System.UriKind.Relative);
+        }
+
+        [STAThreadAttribute()]
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+        public static void Main()
+        {
+            CYRETOR.App app = new CYRETOR.App();
+            app.InitializeComponent();
+            app.Run();
+        }
+    }
+}

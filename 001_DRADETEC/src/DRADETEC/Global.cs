@@ -13,7 +13,7 @@ namespace DRADETEC
     using Microsoft.Win32;
     using Microsoft.CSharp.RuntimeBinder;
     using Hardcodet.Wpf.TaskbarNotification;
-    using App.Strings;
+    using global::App.Strings;
 
     public class Global
     {

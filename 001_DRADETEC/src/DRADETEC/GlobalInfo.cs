@@ -1,7 +1,7 @@
 namespace DRADETEC
 {
     using System;
-    using App.Strings;
+    using global::App.Strings;
 
     public class GlobalInfo
     {

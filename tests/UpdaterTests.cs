@@ -18,9 +18,12 @@ namespace Tests
                 string zipPath = Path.Combine(folder, "launcher.zip");
                 using (ZipArchive zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
                 {
-                    using (StreamWriter writer = new StreamWriter(zip.CreateEntry("sub/launcher.txt").Open()))
+                    foreach (string entry in new[] { "sub/launcher.txt", "added/launcher.txt" })
                     {
-                        writer.Write("new");
+                        using (StreamWriter writer = new StreamWriter(zip.CreateEntry(entry).Open()))
+                        {
+                            writer.Write("new");
+                        }
                     }
                 }
 
@@ -30,6 +33,8 @@ namespace Tests
                 }
 
                 Assert.Equal("new", File.ReadAllText(Path.Combine(folder, "sub", "launcher.txt")));
+                // A subfolder that the old launcher did not have is made inside the folder.
+                Assert.Equal("new", File.ReadAllText(Path.Combine(folder, "added", "launcher.txt")));
             }
             finally
             {

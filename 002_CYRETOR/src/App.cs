@@ -27,7 +27,7 @@ namespace CYRETOR
                 if (LengthPath > 0)
                 {
                     try { PathExtract = FilePath.Remove(file.FullName.Length - NameLength); } catch { }
-                    Directory.CreateDirectory(destinationDirectoryName + PathExtract);
+                    Directory.CreateDirectory(Path.Combine(destinationDirectoryName, PathExtract));
                 }
                 string completeFileName = Path.Combine(destinationDirectoryName, file.FullName);
                 if (file.Name == "")

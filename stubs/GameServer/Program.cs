@@ -117,7 +117,7 @@ namespace GameServer
             }
             if (path == PathOf(StringPool.GetString56() + StringPool.GetString143()))
             {
-                return Lines(Directory.GetDirectories(gameFolder, "*", SearchOption.AllDirectories).Select(folder => Relative(gameFolder, folder)).OrderBy(name => name, StringComparer.Ordinal));
+                return Lines(Relative(gameFolder, Directory.GetDirectories(gameFolder, "*", SearchOption.AllDirectories)));
             }
             if (path == PathOf(StringPool.GetString56() + StringPool.GetString205()))
             {
@@ -256,17 +256,17 @@ namespace GameServer
             return new Uri(url).AbsolutePath;
         }
 
-        /// <summary>
-        /// The files under folder, relative to it with "/", in one fixed order.
-        /// </summary>
         private static List<string> RelativeFiles(string folder)
         {
-            return Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(file => Relative(folder, file)).OrderBy(name => name, StringComparer.Ordinal).ToList();
+            return Relative(folder, Directory.GetFiles(folder, "*", SearchOption.AllDirectories));
         }
 
-        private static string Relative(string folder, string path)
+        /// <summary>
+        /// The paths under folder, relative to it with "/", in one fixed order.
+        /// </summary>
+        private static List<string> Relative(string folder, IEnumerable<string> paths)
         {
-            return Path.GetRelativePath(folder, path).Replace(Path.DirectorySeparatorChar, '/');
+            return paths.Select(path => Path.GetRelativePath(folder, path).Replace(Path.DirectorySeparatorChar, '/')).OrderBy(name => name, StringComparer.Ordinal).ToList();
         }
 
         private static byte[] FileIn(string folder, string escapedName)

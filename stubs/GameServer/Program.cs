@@ -1,7 +1,8 @@
 // A plain stand-in for the game's server, which is not rebuilt here. It answers on this machine
 // what the launcher asks: over HTTP at the string pool's address (the launcher info, the tips,
-// the login, the game's file lists and files, the cache) and the status query over UDP. The
-// names of the launcher's API come from the launcher's own StringPool; the data lies in data/.
+// the login, the game's file lists and files, the cache, a blank image for the art) and the status
+// query over UDP. The names of the launcher's API come from the launcher's own StringPool; the
+// data lies in data/.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -71,7 +72,7 @@ namespace GameServer
 
                 try
                 {
-                    byte[] body = Answer(context.Request);
+                    byte[] body = Answer(context.Request, context.Response);
                     if (body == null)
                     {
                         context.Response.StatusCode = 404;
@@ -93,11 +94,17 @@ namespace GameServer
         /// <summary>
         /// Returns the body for the request, or null where nothing is served at its address.
         /// </summary>
-        private byte[] Answer(HttpListenerRequest request)
+        private byte[] Answer(HttpListenerRequest request, HttpListenerResponse response)
         {
             string path = request.Url.AbsolutePath;
             string gameFolder = Path.Combine(dataFolder, "game");
             string cacheFolder = Path.Combine(dataFolder, "cache");
+
+            if (request.HttpMethod == "GET" && IsImage(path))
+            {
+                response.ContentType = "image/png";
+                return File.ReadAllBytes(Path.Combine(dataFolder, "blank.png"));
+            }
 
             if (request.HttpMethod == "POST" && path == PathOf(StringPool.GetString42()))
             {
@@ -136,6 +143,17 @@ namespace GameServer
                 return FileIn(cacheFolder, path.Substring(PathOf(StringPool.GetString45()).Length));
             }
             return null;
+        }
+
+        /// <summary>
+        /// The art is not in the sources, so one blank image answers for all of it: the status
+        /// badges, every image under GetString171 and the news images that launcher_info.json names.
+        /// </summary>
+        private bool IsImage(string path)
+        {
+            var info = JsonSerializer.Deserialize<launcher_info>(File.ReadAllText(Path.Combine(dataFolder, "launcher_info.json")));
+            var images = new[] { StringPool.GetString104(), StringPool.GetString105(), StringPool.GetString106(), info.MainBlock, info.SecondBlock, info.SecondBlock2 };
+            return path.StartsWith(PathOf(StringPool.GetString171())) || images.Any(image => PathOf(image) == path);
         }
 
         /// <summary>

@@ -100,12 +100,6 @@ namespace GameServer
             string gameFolder = Path.Combine(dataFolder, "game");
             string cacheFolder = Path.Combine(dataFolder, "cache");
 
-            if (request.HttpMethod == "GET" && IsImage(path))
-            {
-                response.ContentType = "image/png";
-                return File.ReadAllBytes(Path.Combine(dataFolder, "blank.png"));
-            }
-
             if (request.HttpMethod == "POST" && path == PathOf(StringPool.GetString42()))
             {
                 using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
@@ -141,6 +135,11 @@ namespace GameServer
             if (path.StartsWith(PathOf(StringPool.GetString45())))
             {
                 return FileIn(cacheFolder, path.Substring(PathOf(StringPool.GetString45()).Length));
+            }
+            if (request.HttpMethod == "GET" && IsImage(path))
+            {
+                response.ContentType = "image/png";
+                return File.ReadAllBytes(Path.Combine(dataFolder, "blank.png"));
             }
             return null;
         }

@@ -18,8 +18,14 @@ namespace CYRETOR
                 return;
             }
 
+            string destinationPath = Path.GetFullPath(Path.Combine(destinationDirectoryName, ".")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (ZipArchiveEntry file in archive.Entries)
             {
+                // As ZipFile.ExtractToDirectory does, an entry that would land outside the folder stops the extraction.
+                if (!Path.GetFullPath(Path.Combine(destinationDirectoryName, file.FullName)).StartsWith(destinationPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new IOException("Entry outside the destination folder: " + file.FullName);
+                }
                 int NameLength = file.Name.Length;
                 string FilePath = file.FullName;
                 int LengthPath = file.FullName.Length - NameLength;

@@ -17,7 +17,7 @@ namespace CYRETOR
     {
         private static readonly string path_directory = Directory.GetCurrentDirectory() + "\\";
         private static readonly string file_name = "launcher.zip";
-        private static readonly string url_download = "http://files.updates.example/" + file_name;
+        private static readonly string url_download = "https://files.updates.example/" + file_name;
         public MainWindow()
         {
             InitializeComponent();
@@ -51,7 +51,7 @@ namespace CYRETOR
 
                 using (WebClient wc = new WebClient())
                 {
-                    wc.OpenRead(uri);
+                    wc.OpenRead(uri).Close();
                     wc.DownloadFileAsync(uri, (path_directory + file_name));
                     wc.DownloadFileCompleted += ModDownloadComplate;
                 }
@@ -66,9 +66,16 @@ namespace CYRETOR
         {
             try
             {
+                if (e.Error != null)
+                {
+                    throw e.Error;
+                }
                 await Task.Run(() =>
                 {
-                    ZipFile.OpenRead(file_name).ExtractToDirectory("", true);
+                    using (ZipArchive archive = ZipFile.OpenRead(file_name))
+                    {
+                        archive.ExtractToDirectory("", true);
+                    }
                 });
                 await Task.Delay(1000);
                 Process.Start("STALKER-RP.exe");

@@ -126,7 +126,7 @@ namespace Launcher
                     QResults.Clear();
                 }
 
-                var MS = EndTime.Subtract(StartTime).Milliseconds.ToString();
+                var MS = ((long)EndTime.Subtract(StartTime).TotalMilliseconds).ToString();
 
                 MemoryStream DATA_INPUT = new MemoryStream(RECEIVE_DATA);
                 BinaryReader READER = new BinaryReader(DATA_INPUT);
@@ -193,6 +193,10 @@ namespace Launcher
                     Console.Write(StringPool.GetString73(), e);
                 }
             }
+            finally
+            {
+                Connection?.Close();
+            }
             return QResults;
         }
     }
@@ -206,8 +210,9 @@ namespace Launcher
         {
             var ret = StringPool.GetString74();
 
-            var searcher = new ManagementObjectSearcher(StringPool.GetString75());
-            foreach (ManagementObject obj in searcher.Get())
+            using var searcher = new ManagementObjectSearcher(StringPool.GetString75());
+            using var results = searcher.Get();
+            foreach (ManagementObject obj in results)
             {
                 var name = obj[StringPool.GetString76()]?.ToString() ?? StringPool.GetString77();
                 var driver = obj[StringPool.GetString78()]?.ToString() ?? StringPool.GetString79();
@@ -225,8 +230,9 @@ namespace Launcher
         {
             var ret = StringPool.GetString86();
 
-            var searcher = new ManagementObjectSearcher(StringPool.GetString87());
-            foreach (ManagementObject obj in searcher.Get())
+            using var searcher = new ManagementObjectSearcher(StringPool.GetString87());
+            using var results = searcher.Get();
+            foreach (ManagementObject obj in results)
             {
                 var name = obj[StringPool.GetString88()]?.ToString() ?? StringPool.GetString77();
                 var driver = obj[StringPool.GetString78()]?.ToString()?.Trim() ?? StringPool.GetString79();
@@ -250,8 +256,9 @@ namespace Launcher
         {
             var ret = StringPool.GetString92();
 
-            var searcher = new ManagementObjectSearcher(StringPool.GetString93());
-            foreach (ManagementObject obj in searcher.Get())
+            using var searcher = new ManagementObjectSearcher(StringPool.GetString93());
+            using var results = searcher.Get();
+            foreach (ManagementObject obj in results)
             {
                 var name = obj[StringPool.GetString94()]?.ToString() ?? StringPool.GetString77();
                 var driver = (obj[StringPool.GetString95()]?.ToString() ?? StringPool.GetString79()).Split('\\').Last().Replace(StringPool.GetString50(), StringPool.GetString1());
@@ -267,8 +274,9 @@ namespace Launcher
         {
             var ret = StringPool.GetString97();
 
-            var searcher = new ManagementObjectSearcher(StringPool.GetString98());
-            foreach (ManagementObject obj in searcher.Get())
+            using var searcher = new ManagementObjectSearcher(StringPool.GetString98());
+            using var results = searcher.Get();
+            foreach (ManagementObject obj in results)
             {
                 var name = obj[StringPool.GetString94()]?.ToString() ?? StringPool.GetString77();
                 var driver = obj[StringPool.GetString99()]?.ToString() ?? StringPool.GetString79();

@@ -6,6 +6,8 @@ namespace DRADETEC
     using System.IO;
     using System.Reflection;
     using System.Runtime.InteropServices;
+    using System.Security.Cryptography;
+    using System.Text;
     using System.Threading.Tasks;
     using System.Windows.Controls;
     using System.Windows;
@@ -64,8 +66,12 @@ namespace DRADETEC
 
                 if (result.status == StringPool.GetString185())
                 {
-                    Registry.CurrentUser.CreateSubKey(StringPool.GetString107()).SetValue(RegisteryExName + StringPool.GetString134(), username);
-                    Registry.CurrentUser.CreateSubKey(StringPool.GetString107()).SetValue(RegisteryExName + StringPool.GetString136(), password);
+                    using (RegistryKey key = Registry.CurrentUser.CreateSubKey(StringPool.GetString107()))
+                    {
+                        key.SetValue(RegisteryExName + StringPool.GetString134(), username);
+                        // Only this Windows user can read the saved password back.
+                        key.SetValue(RegisteryExName + StringPool.GetString136(), Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser)));
+                    }
                     PlayerInfo.Instance.PlayerName = username;
                     PlayerInfo.Instance.PlayerPassword = password;
                     if (pageGoNext == 0)

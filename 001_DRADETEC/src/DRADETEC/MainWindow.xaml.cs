@@ -10,6 +10,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -169,8 +171,11 @@ namespace DRADETEC
         {
             try
             {
-                PlayerInfo.Instance.PlayerName = Registry.CurrentUser.OpenSubKey(StringPool.GetString107()).GetValue(DRADETEC.Global.RegisteryExName + StringPool.GetString134()).ToString();
-                PlayerInfo.Instance.PlayerPassword = Registry.CurrentUser.OpenSubKey(StringPool.GetString107()).GetValue(DRADETEC.Global.RegisteryExName + StringPool.GetString136()).ToString();
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(StringPool.GetString107()))
+                {
+                    PlayerInfo.Instance.PlayerName = key.GetValue(DRADETEC.Global.RegisteryExName + StringPool.GetString134()).ToString();
+                    PlayerInfo.Instance.PlayerPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(key.GetValue(DRADETEC.Global.RegisteryExName + StringPool.GetString136()).ToString()), null, DataProtectionScope.CurrentUser));
+                }
             }
             catch
             {

@@ -122,14 +122,14 @@ namespace DRADETEC
             await Launcher2.RunLauncherAsync();
         }
 
-        private void button1_Click(object sender, RoutedEventArgs e)
+        private async void button1_Click(object sender, RoutedEventArgs e)
         {
             using (var client = new WebClient())
             {
                 client.Encoding = System.Text.Encoding.UTF8;
                 try
                 {
-                    Task.Run(() => LoadTips());
+                    await Task.Run(() => LoadTips());
                 }
                 catch
                 {
@@ -140,7 +140,7 @@ namespace DRADETEC
             }
         }
 
-        private async void LoadTips()
+        private async Task LoadTips()
         {
             var parameters = new Dictionary<string, object>()
             {
@@ -163,6 +163,7 @@ namespace DRADETEC
             catch (System.Exception ex)
             {
                 DRADETEC.Global.WriteLine(StringPool.GetString201() + ex.Message);
+                throw;
             }
             System.Windows.Application.Current.Dispatcher.Invoke(LoadFromServer);
         }

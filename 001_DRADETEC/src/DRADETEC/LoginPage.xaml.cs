@@ -57,7 +57,8 @@ namespace DRADETEC
         {
             try
             {
-                string password = PasswordInput.Password;
+                // The password box belongs to the UI thread, so it is read through the dispatcher.
+                string password = Application.Current.Dispatcher.Invoke(() => PasswordInput.Password);
                 var parameters = new Dictionary<string, object>
                 {
                     {"password", password},
@@ -86,8 +87,9 @@ namespace DRADETEC
             }
             catch (Exception e)
             {
-                // Failures are only written to the log. The user sees no notice for them.
+                // Failures are written to the log, and the user gets the same notice as for a refused login.
                 Global.WriteLine($"{e} | {e.Message}");
+                Application.Current.Dispatcher.Invoke(() => ShowNotification(GetString155(), 5));
             }
         }
         private void PasswordBox_GotFocus(object sender, RoutedEventArgs e) // Позволяет делать виден введённый пароль

@@ -19,7 +19,8 @@ namespace DRADETEC
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             DialogResultValue = true;
-            Close();
+            // Setting DialogResult closes the dialog and makes ShowDialog return true.
+            DialogResult = true;
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)

@@ -47,8 +47,12 @@ namespace DRADETEC
             // Получаем путь к папке из реестра
             try
             {
-                PlayerInfo.Instance.CacheVersion =  Convert.ToInt16(Registry.CurrentUser.OpenSubKey(StringPool.GetString107()).GetValue(Global.RegisteryExName + StringPool.GetString108()).ToString());
-                FolderPath = Registry.CurrentUser.OpenSubKey(StringPool.GetString107()).GetValue(Global.RegisteryExName + StringPool.GetString109()).ToString();
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(StringPool.GetString107()))
+                {
+                    // No cache version is stored until the first cache download: it then counts as 0.
+                    PlayerInfo.Instance.CacheVersion = Convert.ToInt32(key.GetValue(Global.RegisteryExName + StringPool.GetString108(), 0));
+                    FolderPath = key.GetValue(Global.RegisteryExName + StringPool.GetString109()).ToString();
+                }
             }
             catch (Exception ex)
             {
@@ -139,7 +143,7 @@ namespace DRADETEC
             //скрытый вход в аккаунт, если не удался, то переходим на страницу входа
             if (!await Global.LoginPlayer(PlayerInfo.Instance.PlayerName, PlayerInfo.Instance.PlayerPassword, 1))
             {
-                Global.OpenNextPage(new LoginPage());
+                Dispatcher.Invoke(() => Global.OpenNextPage(new LoginPage()));
             }
 
         }
@@ -158,7 +162,10 @@ namespace DRADETEC
             if (result == true)
             {
                 PathText.Text = folderBrowser.SelectedPath;
-                Registry.CurrentUser.CreateSubKey(StringPool.GetString107()).SetValue(Global.RegisteryExName + StringPool.GetString109(), folderBrowser.SelectedPath);
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(StringPool.GetString107()))
+                {
+                    key.SetValue(Global.RegisteryExName + StringPool.GetString109(), folderBrowser.SelectedPath);
+                }
                 FolderPath = folderBrowser.SelectedPath;
 
                 CheckUpdateStatus(false);
@@ -303,8 +310,11 @@ namespace DRADETEC
         }
       private void RegistrationBTN_MouseLeftButtonDown(object sender, RoutedEventArgs e)
         {
-            Registry.CurrentUser.CreateSubKey(StringPool.GetString107()).SetValue(Global.RegisteryExName + StringPool.GetString134(), StringPool.GetString135());
-            Registry.CurrentUser.CreateSubKey(StringPool.GetString107()).SetValue(Global.RegisteryExName + StringPool.GetString136(), StringPool.GetString135());
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(StringPool.GetString107()))
+            {
+                key.SetValue(Global.RegisteryExName + StringPool.GetString134(), StringPool.GetString135());
+                key.SetValue(Global.RegisteryExName + StringPool.GetString136(), StringPool.GetString135());
+            }
             PlayerInfo.Instance.PlayerName = PlayerInfo.Instance.PlayerPassword = StringPool.GetString135();
             Global.OpenNextPage(new LoginPage());
         }
@@ -399,6 +409,8 @@ namespace DRADETEC
             catch (Exception ex)
             {
                 Global.WriteLine(string.Format(StringPool.GetString194(), ex, ex.Message));
+                changeState(ProgressState.Inactive);
+                showErrors(StringPool.GetString141(), 103, ex);
             }
         }
       private void step0(object sender, RoutedEventArgs e)
@@ -414,7 +426,7 @@ namespace DRADETEC
                 Directory.GetCurrentDirectory() + StringPool.GetString120()
             };
 
-            InstallFiles(clientList);
+            _ = Task.Run(() => InstallFiles(clientList));
         }
 
         public bool InstallFiles(List<string> filePaths)
@@ -423,7 +435,7 @@ namespace DRADETEC
             {
                 try
                 {
-                    var process = new Process
+                    using var process = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -559,7 +571,7 @@ namespace DRADETEC
 
                 if (nameList.Count != lengthList.Count)
                 {
-                    Global.WriteLine(string.Format(StringPool.GetString207(), nameList.Count, lengthList.Count));
+                    throw new InvalidDataException(string.Format(StringPool.GetString207(), nameList.Count, lengthList.Count));
 
                 }
                 else
@@ -601,7 +613,10 @@ namespace DRADETEC
                             ProgressText.Text = StringPool.GetString1();
                             StatusText.Text = StringPool.GetString187();
                         });
-                        Registry.CurrentUser.CreateSubKey(StringPool.GetString107()).SetValue(StringPool.GetString212(), FolderPath + StringPool.GetString213());
+                        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(StringPool.GetString107()))
+                        {
+                            key.SetValue(StringPool.GetString212(), FolderPath + StringPool.GetString213());
+                        }
 
                         var processNames = new[] { StringPool.GetString129(), StringPool.GetString214() };
                         var processes = processNames.SelectMany(Process.GetProcessesByName);
@@ -743,7 +758,10 @@ namespace DRADETEC
 
                                 Dispatcher.Invoke(() => changeState(ProgressState.Inactive));
 
-                                Registry.CurrentUser.CreateSubKey(StringPool.GetString107()).SetValue(Global.RegisteryExName + StringPool.GetString108(), Global.ServerInfo.cache_version);
+                                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(StringPool.GetString107()))
+                                {
+                                    key.SetValue(Global.RegisteryExName + StringPool.GetString108(), Global.ServerInfo.cache_version);
+                                }
                                 PlayerInfo.Instance.CacheVersion = Global.ServerInfo.cache_version;
                                 needDownload.Clear();
 

@@ -72,7 +72,7 @@ namespace Tests
             Global.ActualLauncher = 0;
             using (new Server(Data))
             {
-                await Launcher2.RunLauncherAsync();
+                await LauncherVersionCheck.RunAsync();
             }
 
             Assert.Equal(Global.LauncherVersion, Global.ActualLauncher);
@@ -83,7 +83,7 @@ namespace Tests
         {
             Global.ActualLauncher = -1;
 
-            await Launcher2.RunLauncherAsync();
+            await LauncherVersionCheck.RunAsync();
 
             Assert.Equal(-1, Global.ActualLauncher);
         }

@@ -44,7 +44,7 @@ namespace DRADETEC
                 File.Delete(StringPool.GetString157());
             }
             catch { }
-            Task.Run(LoadResourcesAsync);
+            Task.Run(CheckLauncherVersionAsync);
             loads = new List<Load>()
             {
                  new Load(StringPool.GetString158()),
@@ -117,9 +117,9 @@ namespace DRADETEC
             Hide();
         }
 
-        private async Task LoadResourcesAsync()
+        private async Task CheckLauncherVersionAsync()
         {
-            await Launcher2.RunLauncherAsync();
+            await LauncherVersionCheck.RunAsync();
         }
 
         private async void button1_Click(object sender, RoutedEventArgs e)

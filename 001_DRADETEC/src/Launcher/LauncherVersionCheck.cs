@@ -9,7 +9,7 @@ using DRADETEC;
 
 namespace Launcher
 {
-    class Launcher2
+    class LauncherVersionCheck
     {
         /// <summary>
         /// This is built once, when the type is first used, from whatever Global.ServerAPIs holds
@@ -17,7 +17,7 @@ namespace Launcher
         /// </summary>
         private static readonly string VersionUrl = Global.ServerAPIs + StringPool.GetString2();
 
-        public static async Task RunLauncherAsync()
+        public static async Task RunAsync()
         {
             // Failures are logged and swallowed. Global.ActualLauncher then keeps its previous
             // value.
@@ -38,7 +38,7 @@ namespace Launcher
                 string responseContent = await httpClient.GetStringAsync(VersionUrl);
                 dynamic responseKey = JsonConvert.DeserializeObject(responseContent);
                 // This throws if the key is missing or the value can't be converted to an int.
-                // RunLauncherAsync catches it.
+                // RunAsync catches it.
                 Global.ActualLauncher = Convert.ToInt32(responseKey[StringPool.GetString180()]);
             }
             // The return value is always 1 and carries no result.

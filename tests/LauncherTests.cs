@@ -111,7 +111,7 @@ namespace Tests
                 port = (ushort)((IPEndPoint)probe.Client.LocalEndPoint!).Port;
             }
 
-            // LauncherPage.GetNumbersofBlocks shows the server as offline when the keys are missing.
+            // LauncherPage.ShowServerStatus shows the server as offline when the keys are missing.
             Assert.Empty(new UdpStatusQuery(GlobalInfo.Instance.ServerIP, port, 'i', false).ReceiveStatus(true));
         }
 

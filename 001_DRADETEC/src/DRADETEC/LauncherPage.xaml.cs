@@ -20,7 +20,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using System.Diagnostics;
-using ApiClient = DRADETEC.ApiClient;
 using Ookii.Dialogs.Wpf;
 using Path = System.IO.Path;
 
@@ -84,14 +83,14 @@ namespace DRADETEC
                 SubtitleText.Margin = new Thickness(129, 68, 0, 0);
             }
 
-            GetNumbersofBlocks(); // проверка состояние сервера и количество игроков на сервере
+            ShowServerStatus(); // проверка состояние сервера и количество игроков на сервере
             
-            Task.Run(ServerInfo);
+            Task.Run(CreateDirectoriesAndLogIn);
 
             LoadBlockImages(); //запускаем загрузку текста и картинки для каждого блока
-            Normal(MainBlockLeftBorder, MainBlockRightBorder, 1);
-            Normal(SecondBlockLeftBorder, SecondBlockRightBorder, 2);
-            Normal(SecondBlock2LeftBorder, SecondBlock2RightBorder, 3);
+            AddBlockHover(MainBlockLeftBorder, MainBlockRightBorder, 1);
+            AddBlockHover(SecondBlockLeftBorder, SecondBlockRightBorder, 2);
+            AddBlockHover(SecondBlock2LeftBorder, SecondBlock2RightBorder, 3);
             FolderPermissions.ResetDirectoryAccess(FolderPath);
 
         }
@@ -100,13 +99,13 @@ namespace DRADETEC
         {
             if (e == true)
             {
-                showErrors(StringPool.GetString111(), 5);
+                showNotification(StringPool.GetString111(), 5);
                 return;
             }
-            showErrors(StringPool.GetString112(), 5);
+            showNotification(StringPool.GetString112(), 5);
         }
 
-        private void Normal(Border RootBorder, Border BackgroundBorder, int type)
+        private void AddBlockHover(Border RootBorder, Border BackgroundBorder, int type)
         {
             RootBorder.MouseEnter += (s, e) => BlockPreview(RootBorder, BackgroundBorder, true);
             BackgroundBorder.MouseEnter += (s, e) => BlockPreview(RootBorder, BackgroundBorder, true);
@@ -132,13 +131,13 @@ namespace DRADETEC
             }
         }
 
-        private void BlockPreview(Border RootBorder, Border BlockBackgroud,  bool disable)
+        private void BlockPreview(Border RootBorder, Border BlockBackground, bool hovered)
         {
-            RootBorder.Opacity = disable == true ? 0.7 : 1;
-            BlockBackgroud.Opacity = disable == true ? 0.7 : 1;
+            RootBorder.Opacity = hovered == true ? 0.7 : 1;
+            BlockBackground.Opacity = hovered == true ? 0.7 : 1;
         }
 
-        private async void StartBlockLogoTitles()
+        private async void HiddenLogIn()
         { 
             //скрытый вход в аккаунт, если не удался, то переходим на страницу входа
             if (!await Global.LoginPlayer(PlayerInfo.Instance.PlayerName, PlayerInfo.Instance.PlayerPassword, 1))
@@ -272,13 +271,12 @@ namespace DRADETEC
             scale.ScaleY = 0.9;
         }
 
-        private void GetNumbersofBlocks()
+        private void ShowServerStatus()
         {
-            var serverInfo = new UdpStatusQuery(GlobalInfo.Instance.ServerIP, ushort.Parse(GlobalInfo.Instance.ServerPort), 'i', false);
-            var result = new Dictionary<string, string>();
+            var statusQuery = new UdpStatusQuery(GlobalInfo.Instance.ServerIP, ushort.Parse(GlobalInfo.Instance.ServerPort), 'i', false);
             try
             {
-                result = serverInfo.ReceiveStatus(true); //request для просмотра количество игроков на сервере
+                var result = statusQuery.ReceiveStatus(true); //request для просмотра количество игроков на сервере
 
                 if (result[StringPool.GetString66()].Contains(StringPool.GetString132()))
                 {
@@ -320,33 +318,33 @@ namespace DRADETEC
         }
 
 
-        private void showErrors(string message, int textType, Exception ex, Visibility errorVisbi = Visibility.Visible)
+        private void showErrors(string message, int errorCode, Exception ex, Visibility errorVisibility = Visibility.Visible)
         {
-            ErrorCodeText.Text = StringPool.GetString137() + textType.ToString();
+            ErrorCodeText.Text = StringPool.GetString137() + errorCode.ToString();
             ErrorDisplay.ErrorText = string.Format(StringPool.GetString138(), message, ex.Message, ex);
-            ErrorBorder.Visibility = ErrorOverlayBorder.Visibility = errorVisbi;
+            ErrorBorder.Visibility = ErrorOverlayBorder.Visibility = errorVisibility;
         }
 
-        private void showErrors(string message, int type)
+        private void showNotification(string message, int seconds)
         {
             NotificationBar.SetMessage(message);
             NotificationBar.Visibility = Visibility.Visible;
-            ((System.Windows.Media.Animation.Storyboard)FindResource(StringPool.GetString139())).Begin(NotificationBar);
+            ((Storyboard)FindResource(StringPool.GetString139())).Begin(NotificationBar);
 
             DispatcherTimer timer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromSeconds(type)
+                Interval = TimeSpan.FromSeconds(seconds)
             };
             timer.Tick += (s, e) =>
             {
-                System.Windows.Media.Animation.Storyboard fadeOutStoryboard = new System.Windows.Media.Animation.Storyboard();
-                System.Windows.Media.Animation.DoubleAnimation fadeOutAnimation = new System.Windows.Media.Animation.DoubleAnimation
+                Storyboard fadeOutStoryboard = new Storyboard();
+                DoubleAnimation fadeOutAnimation = new DoubleAnimation
                 {
                     From = 1,
                     To = 0,
                     Duration = TimeSpan.FromSeconds(0.5)
                 };
-                System.Windows.Media.Animation.Storyboard.SetTargetProperty(fadeOutAnimation, new PropertyPath(StringPool.GetString193()));
+                Storyboard.SetTargetProperty(fadeOutAnimation, new PropertyPath(StringPool.GetString193()));
                 fadeOutStoryboard.Children.Add(fadeOutAnimation);
                 fadeOutStoryboard.Completed += (s2, e2) =>
                 {
@@ -359,10 +357,10 @@ namespace DRADETEC
             timer.Start();
         }
 
-        private void ServerInfo()
+        private void CreateDirectoriesAndLogIn()
         {
             CreateDirectoriesAsync();
-            StartBlockLogoTitles();
+            HiddenLogIn();
         }
 
         private async Task CreateDirectoriesAsync()
@@ -398,13 +396,13 @@ namespace DRADETEC
 
 
 
-        private async Task CheckUpdateStatus(bool type = true)
+        private async Task CheckUpdateStatus(bool isOnline = true)
         {
             changeState(ProgressState.Active, 1);
 
             try
             {
-                await Task.Run(() => CheckUpdateTask(type));
+                await Task.Run(() => CheckUpdateTask(isOnline));
             }
             catch (Exception ex)
             {
@@ -564,14 +562,14 @@ namespace DRADETEC
             using (var client = new WebClient())
             {
                 var FileNames = await client.DownloadStringTaskAsync(Global.ServerAPI + StringPool.GetString205());
-                var FileLength = await client.DownloadStringTaskAsync(Global.ServerAPI + StringPool.GetString206());
+                var FileHashes = await client.DownloadStringTaskAsync(Global.ServerAPI + StringPool.GetString206());
 
                 var nameList = FileNames.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                var lengthList = FileLength.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                var hashList = FileHashes.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
-                if (nameList.Count != lengthList.Count)
+                if (nameList.Count != hashList.Count)
                 {
-                    throw new InvalidDataException(string.Format(StringPool.GetString207(), nameList.Count, lengthList.Count));
+                    throw new InvalidDataException(string.Format(StringPool.GetString207(), nameList.Count, hashList.Count));
 
                 }
                 else
@@ -584,7 +582,7 @@ namespace DRADETEC
                     for (int i = 0; i < nameList.Count; i++)
                     {
                         string name = nameList[i].Trim();
-                        string length = lengthList[i].Trim();
+                        string hash = hashList[i].Trim();
 
                         Dispatcher.Invoke(() => ProgressText.Text = Path.GetFileName(name) ?? StringPool.GetString1());
 
@@ -596,11 +594,11 @@ namespace DRADETEC
                             continue;
                         }
 
-                        else if (GetHashFromFile(localPath).ToLower() != length.ToLower())
+                        else if (GetHashFromFile(localPath).ToLower() != hash.ToLower())
                         {
 
                             needDownload.Add(name);
-                            Global.WriteLine(StringPool.GetString209() + name + StringPool.GetString210() + length + StringPool.GetString210() + localPath);
+                            Global.WriteLine(StringPool.GetString209() + name + StringPool.GetString210() + hash + StringPool.GetString210() + localPath);
                         }
                     }
                     Global.WriteLine(StringPool.GetString211());
@@ -663,7 +661,7 @@ namespace DRADETEC
 
                         try
                         {
-                            dynamic result = Newtonsoft.Json.JsonConvert.DeserializeObject<object>(jsonString);
+                            dynamic result = JsonConvert.DeserializeObject<object>(jsonString);
 
                             tempFolder = result[StringPool.GetString184()];
 
@@ -675,7 +673,7 @@ namespace DRADETEC
 
                         }
                         Process.Start(FolderPath + StringPool.GetString223(), GlobalInfo.Instance.ServerIP + StringPool.GetString48() + GlobalInfo.Instance.ServerPort + StringPool.GetString224() + PlayerInfo.Instance.PlayerName);
-                        _ = Task.Run(RemoveButtonClick);
+                        _ = Task.Run(WatchGameExit);
                     }
                     else
                     {
@@ -687,7 +685,7 @@ namespace DRADETEC
                             {
                                 try
                                 {
-                                    string targetPath = FolderPath + StringPool.GetString11() + Convert.ToString(file);
+                                    string targetPath = FolderPath + StringPool.GetString11() + file;
                                     if (!IsInsideFolder(FolderPath, targetPath)) continue;
                                     Dispatcher.Invoke(() => ProgressText.Text = Path.GetFileName(file) ?? StringPool.GetString1());
                                     await client.DownloadFileTaskAsync(StringPool.GetString225() + file, targetPath);
@@ -709,7 +707,7 @@ namespace DRADETEC
                             try
                             {
                                 var fileCache = await client.DownloadStringTaskAsync(GlobalInfo.Instance.ServerAPI + StringPool.GetString227());
-                                var media = Newtonsoft.Json.JsonConvert.DeserializeObject<List<CacheHashItem>>(fileCache);
+                                var media = JsonConvert.DeserializeObject<List<CacheHashItem>>(fileCache);
 
                                 string mediaFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), StringPool.GetString228(), StringPool.GetString58(), StringPool.GetString229(), GlobalInfo.Instance.ServerIP + StringPool.GetString230() + GlobalInfo.Instance.ServerPort);
 
@@ -749,7 +747,7 @@ namespace DRADETEC
 
                                         Dispatcher.Invoke(() => ProgressText.Text = string.Format(StringPool.GetString192(), i, needDownload.Count));
 
-                                        string cachePath = mediaFolder + StringPool.GetString11() + Convert.ToString(file);
+                                        string cachePath = mediaFolder + StringPool.GetString11() + file;
                                         if (!IsInsideFolder(mediaFolder, cachePath)) continue;
 
                                         await client.DownloadFileTaskAsync(GlobalInfo.Instance.ServerCache + file, cachePath);
@@ -777,14 +775,14 @@ namespace DRADETEC
             }
         }
 
-        private void RemoveButtonClick()
+        private void WatchGameExit()
         {
             try
             {
                 Thread.Sleep(5000);
 
                 var startTime = DateTime.Now;
-                bool shouldUpdate = false;
+                bool gameExited = false;
 
                 while ((DateTime.Now - startTime).TotalSeconds < 20)
                 {
@@ -792,14 +790,14 @@ namespace DRADETEC
 
                     if (processes.Length == 0)
                     {
-                        shouldUpdate = true;
+                        gameExited = true;
                         break;
                     }
 
                     Thread.Sleep(1000);
                 }
 
-                if (shouldUpdate)
+                if (gameExited)
                 {
                     this.Dispatcher.Invoke(() => showErrors(StringPool.GetString141(), 105, new Exception(StringPool.GetString142())));
                     

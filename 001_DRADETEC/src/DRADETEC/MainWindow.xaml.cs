@@ -3,7 +3,6 @@ using Hardcodet.Wpf.TaskbarNotification;
 using Launcher;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using DRADETEC;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -30,14 +29,14 @@ namespace DRADETEC
         private List<Tip> tips;
         private List<Load> loads;
         private int currentTipIndex;
-        private List<Image> nums;
+        private List<Image> thumbnails;
         private DispatcherTimer tipTimer;
         private DispatcherTimer progBarTimer;
         private DateTime startTime;
         public MainWindow()
         {
             InitializeComponent();
-            this.Loaded += button1_Click;
+            this.Loaded += MainWindow_Loaded;
             File.WriteAllText(StringPool.GetString156(), StringPool.GetString1());
             try
             {
@@ -54,18 +53,18 @@ namespace DRADETEC
                  new Load(StringPool.GetString162()),
                  new Load(StringPool.GetString163())
             };
-            nums = new List<Image>() { Thumbnail1, Thumbnail2, Thumbnail3, Thumbnail4, Thumbnail5 };
+            thumbnails = new List<Image>() { Thumbnail1, Thumbnail2, Thumbnail3, Thumbnail4, Thumbnail5 };
 
             tipTimer = new () { Interval = TimeSpan.FromSeconds(5) };
             tipTimer.Tick += NextTip;
 
             progBarTimer = new () { Interval = TimeSpan.FromMilliseconds(50) };
-            progBarTimer.Tick += MainWindow_Loaded;
+            progBarTimer.Tick += ProgressTimer_Tick;
 
-            DRADETEC.Global.screenWidth = SystemParameters.PrimaryScreenWidth;
-            DRADETEC.Global.screenHeight = SystemParameters.PrimaryScreenHeight;
+            Global.screenWidth = SystemParameters.PrimaryScreenWidth;
+            Global.screenHeight = SystemParameters.PrimaryScreenHeight;
 
-            if (DRADETEC.Global.screenWidth < 1920)
+            if (Global.screenWidth < 1920)
             {
                 TextPanel.Margin = new Thickness(0, 0, 0, 0);
                 TitleText.Margin = new Thickness(0, 10, 0, 0);
@@ -81,7 +80,7 @@ namespace DRADETEC
             }
             Closing += HideOnClosing;
             TrayIcon.TrayMouseDoubleClick += OpenAppFromTray;
-            DRADETEC.Global.WriteLine(StringPool.GetString164());
+            Global.WriteLine(StringPool.GetString164());
             Task.Run(LoadServerInfo);
         }
         public async void LoadServerInfo()
@@ -92,14 +91,14 @@ namespace DRADETEC
                 s = await GetStringAsync(Global.ServerAPIs + StringPool.GetString2());
 
                 Global.ServerInfo = JsonConvert.DeserializeObject<launcher_info>(s);
-                DRADETEC.Global.WriteLine(s);
+                Global.WriteLine(s);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                DRADETEC.Global.WriteLine(StringPool.GetString203() + ex.Message + StringPool.GetString204() + s);
+                Global.WriteLine(StringPool.GetString203() + ex.Message + StringPool.GetString204() + s);
             }
         }
-        private static async System.Threading.Tasks.Task<string> GetStringAsync(string url)
+        private static async Task<string> GetStringAsync(string url)
         {
             using (HttpClient httpClient = new HttpClient())
             {
@@ -122,21 +121,17 @@ namespace DRADETEC
             await LauncherVersionCheck.RunAsync();
         }
 
-        private async void button1_Click(object sender, RoutedEventArgs e)
+        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            using (var client = new WebClient())
+            try
             {
-                client.Encoding = System.Text.Encoding.UTF8;
-                try
-                {
-                    await Task.Run(() => LoadTips());
-                }
-                catch
-                {
-                    SetWindowToAuth(1);
-                    StatusText.Margin = new Thickness(0, 40, 0, 0);
-                    StatusText.Text = StringPool.GetString166();
-                }
+                await Task.Run(() => LoadTips());
+            }
+            catch
+            {
+                ShowErrorScreen(1);
+                StatusText.Margin = new Thickness(0, 40, 0, 0);
+                StatusText.Text = StringPool.GetString166();
             }
         }
 
@@ -147,7 +142,7 @@ namespace DRADETEC
                 { StringPool.GetString182(), ApiClient.GenerateSecretCode() }
             };
             string response = await ApiClient.SendRequestAsync(StringPool.GetString198(), parameters);
-            DRADETEC.Global.WriteLine(StringPool.GetString199() + response);
+            Global.WriteLine(StringPool.GetString199() + response);
             try
             {
                 string[] parts = response.Split('<');
@@ -160,12 +155,12 @@ namespace DRADETEC
                     new Tip(StringPool.GetString200() + parts[8], parts[9])
                 };
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                DRADETEC.Global.WriteLine(StringPool.GetString201() + ex.Message);
+                Global.WriteLine(StringPool.GetString201() + ex.Message);
                 throw;
             }
-            System.Windows.Application.Current.Dispatcher.Invoke(LoadFromServer);
+            Application.Current.Dispatcher.Invoke(StartLoading);
         }
 
         private void LoadSavedCredentials()
@@ -174,8 +169,8 @@ namespace DRADETEC
             {
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(StringPool.GetString107()))
                 {
-                    PlayerInfo.Instance.PlayerName = key.GetValue(DRADETEC.Global.RegisteryExName + StringPool.GetString134()).ToString();
-                    PlayerInfo.Instance.PlayerPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(key.GetValue(DRADETEC.Global.RegisteryExName + StringPool.GetString136()).ToString()), null, DataProtectionScope.CurrentUser));
+                    PlayerInfo.Instance.PlayerName = key.GetValue(Global.RegisteryExName + StringPool.GetString134()).ToString();
+                    PlayerInfo.Instance.PlayerPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(key.GetValue(Global.RegisteryExName + StringPool.GetString136()).ToString()), null, DataProtectionScope.CurrentUser));
                 }
             }
             catch
@@ -195,7 +190,7 @@ namespace DRADETEC
             };
             LoadProgress.BeginAnimation(RangeBase.ValueProperty, animation);
         }
-        private void MainWindow_Loaded(object? sender, EventArgs e)
+        private void ProgressTimer_Tick(object? sender, EventArgs e)
         {
             TimeSpan elapsed = DateTime.Now - startTime;
             LoadProgress.Value = (elapsed.TotalSeconds / 20.0) * 100;
@@ -223,7 +218,7 @@ namespace DRADETEC
         private void NextTip(object? sender, EventArgs e)
         {
             currentTipIndex = (currentTipIndex + 1) % tips.Count; // Циклическое переключение
-            if (currentTipIndex == 2 && DRADETEC.Global.ServerInfo.version != Global.LauncherVersion)
+            if (currentTipIndex == 2 && Global.ServerInfo.version != Global.LauncherVersion)
             {
                 tipTimer.Stop();
                 progBarTimer.Stop();
@@ -232,10 +227,10 @@ namespace DRADETEC
                     Duration = TimeSpan.FromSeconds(0),
                     FillBehavior = FillBehavior.Stop
                 });
-                SetWindowToAuth(0);
+                ShowErrorScreen(0);
                 return;
             }
-            ImageCucle(currentTipIndex);
+            ShowTip(currentTipIndex);
         }
 
         private void ProgressBar_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
@@ -264,40 +259,40 @@ namespace DRADETEC
                 tipTimer.Stop();
                 tipTimer.Start();
 
-                ImageCucle(index);
+                ShowTip(index);
             }
         }
 
-        private void ImageCucle(int index)
+        private void ShowTip(int index)
         {
             if (index < 0 || index >= tips.Count) return;
 
-            foreach (var num in nums)
+            foreach (var thumbnail in thumbnails)
             {
-                num.Source = inActiveNum(StringPool.GetString168());
+                thumbnail.Source = LoadImage(StringPool.GetString168());
             }
 
-            nums[index].Source = inActiveNum(StringPool.GetString169());
+            thumbnails[index].Source = LoadImage(StringPool.GetString169());
 
             var fadeIn = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.5));
             TitleText.BeginAnimation(OpacityProperty, fadeIn);
             BodyText.BeginAnimation(OpacityProperty, fadeIn);
 
-            StepImage.Source = inActiveNum(string.Format(StringPool.GetString170(), index + 1));
+            StepImage.Source = LoadImage(string.Format(StringPool.GetString170(), index + 1));
 
             var tipData = tips[index];
             TitleText.Text = tipData.Title;
             BodyText.Text = tipData.Body;
         }
 
-        private ImageSource inActiveNum(string img)
+        private ImageSource LoadImage(string img)
         {
             return new BitmapImage(new Uri(StringPool.GetString171() + img));
         }
 
         private void Close_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Application.Current.Shutdown();
+            Application.Current.Shutdown();
         }
 
         private void Play_Click(object sender, RoutedEventArgs e)
@@ -323,13 +318,13 @@ namespace DRADETEC
 
         private void button2_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Application.Current.Shutdown();
+            Application.Current.Shutdown();
         }
 
-        private void SetWindowToAuth(int g = 0)
+        private void ShowErrorScreen(int reason = 0)
         {
             OverlayRectangle.Visibility = LeftOverlayImage.Visibility = RightOverlayImage.Visibility = StatusText.Visibility = QuitButton.Visibility = Visibility.Visible;
-            WebsiteButton.Visibility = g == 0 ? Visibility.Visible : Visibility.Hidden;
+            WebsiteButton.Visibility = reason == 0 ? Visibility.Visible : Visibility.Hidden;
         }
 
         private void TaskbarIcon_Icon_Click(object sender, RoutedEventArgs e)
@@ -357,11 +352,11 @@ namespace DRADETEC
             base.OnClosed(e);
         }
 
-        private void LoadFromServer()
+        private void StartLoading()
         {
             LoadProgress.ValueChanged += ProgressBar_ValueChanged;
             ProgressBarAnimation();
-            ImageCucle(0);
+            ShowTip(0);
             tipTimer.Start();
             progBarTimer.Start();
             startTime = DateTime.Now;

@@ -17,7 +17,7 @@ namespace DRADETEC
         /// Each placeholder is kept in the control's Tag, so the focus handlers can tell the
         /// placeholder apart from real input by comparing against it.
         /// </summary>
-        private string DefaultPlaceholder = GetString151();
+        private string UsernamePlaceholder = GetString151();
         private string PasswordPlaceholder = GetString152();
 
         public LoginPage()
@@ -25,8 +25,8 @@ namespace DRADETEC
             InitializeComponent();
 
             UsernameBox.MaxLength = 32;
-            UsernameBox.Text = DefaultPlaceholder;
-            UsernameBox.Tag = DefaultPlaceholder;
+            UsernameBox.Text = UsernamePlaceholder;
+            UsernameBox.Tag = UsernamePlaceholder;
 
             PasswordInput.MaxLength = 64;
             PasswordInput.Tag = PasswordPlaceholder;
@@ -47,13 +47,13 @@ namespace DRADETEC
         {
             // Runs the login off the UI thread so the window stays responsive while the request is
             // pending.
-            Task.Run(() => SlideButtonToLeftAndBack());
+            Task.Run(() => Login());
         }
         /// <summary>
         /// Because this is async void, nothing awaits it. Every exception must therefore be caught
         /// and logged here.
         /// </summary>
-        private async void SlideButtonToLeftAndBack()
+        private async void Login()
         {
             try
             {
@@ -144,37 +144,37 @@ namespace DRADETEC
 
         private void LoginTextBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            var BubdoushayaYtka = (TextBox)sender;
-            if (string.IsNullOrWhiteSpace(BubdoushayaYtka.Text))
+            var textBox = (TextBox)sender;
+            if (string.IsNullOrWhiteSpace(textBox.Text))
             {
                 // Blank or whitespace-only input is replaced by the placeholder again.
-                BubdoushayaYtka.Text = BubdoushayaYtka.Tag.ToString();
+                textBox.Text = textBox.Tag.ToString();
             }
         }
         private void LoginTextBox_GotFocus(object sender, RoutedEventArgs e)
         {
-            var BubdoushayaYtka = (TextBox)sender;
+            var textBox = (TextBox)sender;
             // The text is cleared only on an exact match with the placeholder, so real input is
             // never erased.
-            if ((string)BubdoushayaYtka.Tag == BubdoushayaYtka.Text)
+            if ((string)textBox.Tag == textBox.Text)
             {
-                BubdoushayaYtka.Text = "";
+                textBox.Text = "";
             }
         }
         private void PasswordBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            var BubdoushayaPashtretka = (PasswordBox)sender;
-            if (string.IsNullOrWhiteSpace(BubdoushayaPashtretka.Password))
+            var passwordBox = (PasswordBox)sender;
+            if (string.IsNullOrWhiteSpace(passwordBox.Password))
             {
-                BubdoushayaPashtretka.Password = BubdoushayaPashtretka.Tag.ToString();
+                passwordBox.Password = passwordBox.Tag.ToString();
             }
         }
         private void PasswordBox_GotFocus2(object sender, RoutedEventArgs e)
         {
-            var BubdoushayaPashtretka = (PasswordBox)sender;
-            if ((string)BubdoushayaPashtretka.Tag == BubdoushayaPashtretka.Password)
+            var passwordBox = (PasswordBox)sender;
+            if ((string)passwordBox.Tag == passwordBox.Password)
             {
-                BubdoushayaPashtretka.Password = "";
+                passwordBox.Password = "";
             }
             // While the password is shown, the overlay is cleared as well, so both boxes start out
             // empty.

@@ -20,7 +20,7 @@ namespace DRADETEC
     public class Global
     {
         public static readonly int LauncherVersion = 15;
-        public static string RegisteryExName = StringPool.GetString54();
+        public static string RegistryPrefix = StringPool.GetString54();
         public static string ServerURL = StringPool.GetString55();
         public static string ServerAPIs = StringPool.GetString42();
         public static readonly string ServerAPI = StringPool.GetString56();
@@ -68,9 +68,9 @@ namespace DRADETEC
                 {
                     using (RegistryKey key = Registry.CurrentUser.CreateSubKey(StringPool.GetString107()))
                     {
-                        key.SetValue(RegisteryExName + StringPool.GetString134(), username);
+                        key.SetValue(RegistryPrefix + StringPool.GetString134(), username);
                         // Only this Windows user can read the saved password back.
-                        key.SetValue(RegisteryExName + StringPool.GetString136(), Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser)));
+                        key.SetValue(RegistryPrefix + StringPool.GetString136(), Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser)));
                     }
                     PlayerInfo.Instance.PlayerName = username;
                     PlayerInfo.Instance.PlayerPassword = password;

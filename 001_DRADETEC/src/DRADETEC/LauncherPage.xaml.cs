@@ -49,8 +49,8 @@ namespace DRADETEC
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(StringPool.GetString107()))
                 {
                     // No cache version is stored until the first cache download: it then counts as 0.
-                    PlayerInfo.Instance.CacheVersion = Convert.ToInt32(key.GetValue(Global.RegisteryExName + StringPool.GetString108(), 0));
-                    FolderPath = key.GetValue(Global.RegisteryExName + StringPool.GetString109()).ToString();
+                    PlayerInfo.Instance.CacheVersion = Convert.ToInt32(key.GetValue(Global.RegistryPrefix + StringPool.GetString108(), 0));
+                    FolderPath = key.GetValue(Global.RegistryPrefix + StringPool.GetString109()).ToString();
                 }
             }
             catch (Exception ex)
@@ -163,7 +163,7 @@ namespace DRADETEC
                 PathText.Text = folderBrowser.SelectedPath;
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(StringPool.GetString107()))
                 {
-                    key.SetValue(Global.RegisteryExName + StringPool.GetString109(), folderBrowser.SelectedPath);
+                    key.SetValue(Global.RegistryPrefix + StringPool.GetString109(), folderBrowser.SelectedPath);
                 }
                 FolderPath = folderBrowser.SelectedPath;
 
@@ -310,8 +310,8 @@ namespace DRADETEC
         {
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(StringPool.GetString107()))
             {
-                key.SetValue(Global.RegisteryExName + StringPool.GetString134(), StringPool.GetString135());
-                key.SetValue(Global.RegisteryExName + StringPool.GetString136(), StringPool.GetString135());
+                key.SetValue(Global.RegistryPrefix + StringPool.GetString134(), StringPool.GetString135());
+                key.SetValue(Global.RegistryPrefix + StringPool.GetString136(), StringPool.GetString135());
             }
             PlayerInfo.Instance.PlayerName = PlayerInfo.Instance.PlayerPassword = StringPool.GetString135();
             Global.OpenNextPage(new LoginPage());
@@ -758,7 +758,7 @@ namespace DRADETEC
 
                                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(StringPool.GetString107()))
                                 {
-                                    key.SetValue(Global.RegisteryExName + StringPool.GetString108(), Global.ServerInfo.cache_version);
+                                    key.SetValue(Global.RegistryPrefix + StringPool.GetString108(), Global.ServerInfo.cache_version);
                                 }
                                 PlayerInfo.Instance.CacheVersion = Global.ServerInfo.cache_version;
                                 needDownload.Clear();

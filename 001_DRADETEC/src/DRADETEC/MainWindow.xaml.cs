@@ -169,8 +169,8 @@ namespace DRADETEC
             {
                 using (RegistryKey key = Registry.CurrentUser.OpenSubKey(StringPool.GetString107()))
                 {
-                    PlayerInfo.Instance.PlayerName = key.GetValue(Global.RegisteryExName + StringPool.GetString134()).ToString();
-                    PlayerInfo.Instance.PlayerPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(key.GetValue(Global.RegisteryExName + StringPool.GetString136()).ToString()), null, DataProtectionScope.CurrentUser));
+                    PlayerInfo.Instance.PlayerName = key.GetValue(Global.RegistryPrefix + StringPool.GetString134()).ToString();
+                    PlayerInfo.Instance.PlayerPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(key.GetValue(Global.RegistryPrefix + StringPool.GetString136()).ToString()), null, DataProtectionScope.CurrentUser));
                 }
             }
             catch

@@ -41,7 +41,7 @@ namespace Launcher
             try
             {
                 IP = new IPAddress(IPAddress.Parse(host).GetAddressBytes());
-                EndP = new IPEndPoint(IP, (int)port);
+                EndP = new IPEndPoint(IP, port);
                 Connection = new Socket(EndP.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
                 Connection.SendTimeout = 5000;
                 Connection.ReceiveTimeout = 5000;
@@ -61,14 +61,14 @@ namespace Launcher
                     {
                         using (QUERY)
                         {
-                            string[] TEMP = Host.ToString().Split('.');
+                            string[] OCTETS = Host.Split('.');
 
                             //start
                             QUERY.Write(StringPool.GetString58().ToCharArray());
-                            QUERY.Write(Convert.ToByte(Convert.ToInt16(TEMP[0])));
-                            QUERY.Write(Convert.ToByte(Convert.ToInt16(TEMP[1])));
-                            QUERY.Write(Convert.ToByte(Convert.ToInt16(TEMP[2])));
-                            QUERY.Write(Convert.ToByte(Convert.ToInt16(TEMP[3])));
+                            QUERY.Write(Convert.ToByte(Convert.ToInt16(OCTETS[0])));
+                            QUERY.Write(Convert.ToByte(Convert.ToInt16(OCTETS[1])));
+                            QUERY.Write(Convert.ToByte(Convert.ToInt16(OCTETS[2])));
+                            QUERY.Write(Convert.ToByte(Convert.ToInt16(OCTETS[3])));
                             QUERY.Write(Port);
                             //end
 
@@ -169,17 +169,17 @@ namespace Launcher
 
                                 for (int i = 0, MAX = READER.ReadInt16(); i < MAX; i++)
                                 {
-                                    string Z = Convert.ToString(READER.ReadByte());
+                                    string PLAYER_ID = Convert.ToString(READER.ReadByte());
 
-                                    QResults.Add(Z + StringPool.GetString69(), new string(READER.ReadChars(READER.ReadByte())));
-                                    QResults.Add(Z + StringPool.GetString70(), Convert.ToString(READER.ReadInt32()));
-                                    QResults.Add(Z + StringPool.GetString71(), Convert.ToString(READER.ReadInt32()));
+                                    QResults.Add(PLAYER_ID + StringPool.GetString69(), new string(READER.ReadChars(READER.ReadByte())));
+                                    QResults.Add(PLAYER_ID + StringPool.GetString70(), Convert.ToString(READER.ReadInt32()));
+                                    QResults.Add(PLAYER_ID + StringPool.GetString71(), Convert.ToString(READER.ReadInt32()));
                                 }
 
                                 break;
                             case 'p':
 
-                                QResults.Add(StringPool.GetString72(), MS.ToString());
+                                QResults.Add(StringPool.GetString72(), MS);
 
                                 break;
                         }

@@ -26,13 +26,11 @@ namespace CYRETOR
                 {
                     throw new IOException("Entry outside the destination folder: " + file.FullName);
                 }
-                int NameLength = file.Name.Length;
-                string FilePath = file.FullName;
-                int LengthPath = file.FullName.Length - NameLength;
+                int LengthPath = file.FullName.Length - file.Name.Length;
                 string PathExtract = "";
                 if (LengthPath > 0)
                 {
-                    try { PathExtract = FilePath.Remove(file.FullName.Length - NameLength); } catch { }
+                    try { PathExtract = file.FullName.Remove(LengthPath); } catch { }
                     Directory.CreateDirectory(Path.Combine(destinationDirectoryName, PathExtract));
                 }
                 string completeFileName = Path.Combine(destinationDirectoryName, file.FullName);

@@ -39,7 +39,7 @@ namespace CYRETOR
             }
             catch (Exception ex)
             {
-                WriteLine(("MainWindow " + ex.Message));
+                WriteLine("MainWindow " + ex.Message);
             }
         }
 
@@ -52,8 +52,8 @@ namespace CYRETOR
                 using (WebClient wc = new WebClient())
                 {
                     wc.OpenRead(uri).Close();
-                    wc.DownloadFileAsync(uri, (path_directory + file_name));
-                    wc.DownloadFileCompleted += ModDownloadComplate;
+                    wc.DownloadFileAsync(uri, path_directory + file_name);
+                    wc.DownloadFileCompleted += LauncherDownloadCompleted;
                 }
             }
             catch (Exception ex)
@@ -62,7 +62,7 @@ namespace CYRETOR
             }
         }
 
-        private async void ModDownloadComplate(object sender, AsyncCompletedEventArgs e)
+        private async void LauncherDownloadCompleted(object sender, AsyncCompletedEventArgs e)
         {
             try
             {
@@ -83,7 +83,7 @@ namespace CYRETOR
             }
             catch (Exception ex)
             {
-                WriteLine("ModDownloadComplate " + ex.Message);
+                WriteLine("LauncherDownloadCompleted " + ex.Message);
             }
         }
 

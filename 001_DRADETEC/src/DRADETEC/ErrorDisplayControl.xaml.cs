@@ -69,12 +69,12 @@ namespace DRADETEC
                     if (line.Contains(StringPool.GetString6()) || line.Contains(StringPool.GetString7()) || line.Contains(StringPool.GetString8()))
                     {
                         run.Foreground = Brushes.IndianRed;
-                        run.FontWeight = System.Windows.FontWeights.Bold;
+                        run.FontWeight = FontWeights.Bold;
                     }
                     else if (line.StartsWith(StringPool.GetString9()) || line.Contains(StringPool.GetString10()))
                     {
                         run.Foreground = Brushes.LightGray;
-                        run.FontStyle = System.Windows.FontStyles.Italic;
+                        run.FontStyle = FontStyles.Italic;
                     }
                     else if (line.Contains(StringPool.GetString11()) || line.Contains(StringPool.GetString12()) || line.Contains(StringPool.GetString13()))
                     {
